@@ -13,6 +13,7 @@ namespace Defective
         #region Config Reading and writing
         private SQLiteConnection SQL;
         private static ConfigManager Instance;
+        private MyClasses.MyTimer _Timer;
 
         public ConfigManager()
         {
@@ -24,11 +25,16 @@ namespace Defective
         public void Startup()
         {
             CoreManager.Current.CharacterFilter.Login += new EventHandler<LoginEventArgs>(_CF_Login);        
+            _Timer = new MyClasses.MyTimer();
+            _Timer.Interval = 1000;
+            _Timer.Enabled = true;
+            _Timer.Tick += new EventHandler(_Tick);
         }
 
         public void Shutdown()
         {
             Instance = null;
+            _Timer.Stop();
             CoreManager.Current.CharacterFilter.Login -= new EventHandler<LoginEventArgs>(_CF_Login);            
         }
 
@@ -65,8 +71,8 @@ namespace Defective
             SQLiteCommand cmd = new SQLiteCommand(db);
             cmd.CommandText = "select name from sqlite_master where name=@table;";
             cmd.Parameters.AddWithValue("@table", table);
-            SQLiteDataReader reader = cmd.ExecuteReader();
-            return reader.HasRows;
+            using (SQLiteDataReader reader = cmd.ExecuteReader())
+                return reader.HasRows;
         }
 
         static int CreateCharTable(SQLiteConnection SQL)

@@ -63,7 +63,7 @@ namespace Defective
             }
             foreach (KeyValuePair<int, Dictionary<String, IActionIcon>> kvp2 in Actions)
             {
-                foreach (KeyValuePair<String, IActionIcon> kvp in kvp2.Value)
+                foreach (KeyValuePair<String, IActionIcon> kvp in new List<KeyValuePair<String, IActionIcon>>(kvp2.Value))
                 {
                     if (kvp.Value.GetType() == typeof(ACItem))
                     {
@@ -340,6 +340,7 @@ namespace Defective
                     _Instance.Actions[PageManager.CurrentPage][Hotkey] = icon;
                     ConfigManager.SavePage();
                 }
+                PageManager.Redraw(icon);
             }
         }
         public static void SetIcon(int page, string Hotkey, IActionIcon icon)

@@ -1,0 +1,13 @@
+namespace Defective
+{
+    public class ScriptManager
+    {
+        public void Startup()
+        {
+        }
+
+        public void Shutdown()
+        {
+        }
+    }
+}
