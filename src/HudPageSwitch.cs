@@ -16,7 +16,6 @@ namespace Defective
         public HudPageSwitch(int page)
         {
             _txt = new HudStaticText();
-            _txt.FontHeight = 14;
             SetPage(page);
         }
 

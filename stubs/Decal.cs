@@ -243,8 +243,6 @@ namespace Decal.Adapter.Wrappers
 
     public class LoginEventArgs : EventArgs
     {
-        public LoginEventArgs(int id) { Id = id; }
-        public int Id { get; private set; }
     }
 
     // The character's inventory: every object the host adds.
@@ -288,7 +286,7 @@ namespace Decal.Adapter.Wrappers
             Id = id;
             Name = name;
             Server = server;
-            if (Login != null) Login(this, new LoginEventArgs(id));
+            if (Login != null) Login(this, new LoginEventArgs());
             if (LoginComplete != null) LoginComplete(this, EventArgs.Empty);
         }
     }
