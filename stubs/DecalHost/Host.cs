@@ -143,8 +143,8 @@ namespace DecalHost
                     button.Click();
                     break;
                 case "pager":
-                    Rectangle pager = Layout(Bar()).Children.OfType<HudPageSwitch>().First().ClipRegion;
-                    Click(new Point(Bar().Location.X + pager.X + 16, Bar().Location.Y + pager.Y + (w[1] == "up" ? 4 : pager.Height - 4)));
+                    Point middle = Center(Layout(Bar()).Children.OfType<HudPageSwitch>().First());
+                    Click(new Point(middle.X, middle.Y + (w[1] == "up" ? -12 : 12)));
                     break;
                 case "config":
                     HudControl box = Layout(View("Defective Config")).Children.Find(c => Text(c) == rest);
@@ -206,14 +206,14 @@ namespace DecalHost
             return bar;
         }
 
-        private static HudView View(string title)
+        public static HudView View(string title)
         {
             HudView view = HudView.Views.Find(v => v.Title == title);
             if (view == null) throw new InvalidOperationException("no view " + title);
             return view;
         }
 
-        private static HudFixedLayout Layout(HudView view)
+        public static HudFixedLayout Layout(HudView view)
         {
             return (HudFixedLayout)view.Controls.HeadControl;
         }

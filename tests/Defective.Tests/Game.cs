@@ -70,14 +70,13 @@ namespace Defective.Tests
 
         public static HudCheckBox Box(string text)
         {
-            HudView config = HudView.Views.Find(v => v.Title == "Defective Config");
-            return ((HudFixedLayout)config.Controls.HeadControl).Children.OfType<HudCheckBox>().Single(b => b.Text == text);
+            return Host.Layout(Host.View("Defective Config")).Children.OfType<HudCheckBox>().Single(b => b.Text == text);
         }
 
         // The hotkeys of the bar's highlighted slots.
         public static string[] Highlighted()
         {
-            return ((HudFixedLayout)Host.Bar().Controls.HeadControl).Children.OfType<HudHotIcon>().Where(h => h.Highlighted).Select(h => h.Hotkey).ToArray();
+            return Host.Layout(Host.Bar()).Children.OfType<HudHotIcon>().Where(h => h.Highlighted).Select(h => h.Hotkey).ToArray();
         }
 
         // The slots this character has saved, apart from the combat toggles: "page hotkey type extra".
