@@ -88,7 +88,8 @@ namespace DecalHost
                 case "item":
                     WorldObject wo = new WorldObject(Num(w[1]), w[2], Parse<ObjectClass>(w[3]));
                     foreach (string kv in w.Skip(4))
-                        wo.SetValue(Parse<LongValueKey>(kv.Split('=')[0]), Num(kv.Split('=')[1]));
+                        if (kv.StartsWith("Icon=")) wo.Icon = Num(kv.Substring(5));
+                        else wo.SetValue(Parse<LongValueKey>(kv.Split('=')[0]), Num(kv.Split('=')[1]));
                     core.WorldFilter.Add(wo);
                     break;
                 case "spell":

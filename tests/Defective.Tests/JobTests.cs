@@ -73,13 +73,14 @@ namespace Defective.Tests
         [Fact]
         public void Job04_DropAnItem()
         {
-            using (Game g = new Game("item 100 Apple Food Value=5", Game.Login, "key PgUp"))
+            using (Game g = new Game("item 100 Apple Food Value=5 Icon=0x6001", Game.Login, "key PgUp"))
             {
                 g.Take();
                 g.Do("drop item 100 3");
                 Assert.Equal(new[] { "game: dragging Item 100", "game: drag of Item 100 cancelled" }, g.Lines());
                 Assert.Equal(100, ((ACItem)Game.Icon("3")).Id);
-                Assert.Equal("Apple (Value: 5)", TooltipSystem.TextOf(Host.Slot("3")));
+                g.Do("show");
+                Assert.Contains("3 at 128,0: ACItem 100 label \"3\" images [bitmap 32x32, portal 0x6001 highlight 0] tooltip \"Apple (Value: 5)\"", g.Lines());
                 Assert.Equal(new[] { "2 3 Defective.ACItem 100" }, g.Saved());
             }
         }
