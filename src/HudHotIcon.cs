@@ -47,6 +47,9 @@ namespace Defective
             if (!this.disposed)
             {
                 this.disposed = true;
+                DragManager.DragAccept -= new DragManager.DragAcceptEventHandler(DragManager_DragAccept);
+                DragManager.DragMove -= new DragManager.DragEventHandler(DragManager_DragMove);
+                DragManager.DragEnd -= new DragManager.DragEndEventHandler(DragManager_DragEnd);
                 base.Dispose();
             }
         }

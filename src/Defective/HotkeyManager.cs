@@ -54,6 +54,11 @@ namespace Defective
         public void Shutdown()
         {
             _Instance = null;
+            foreach (VHotkeyInfo v in _HK.Values)
+            {
+                v.Fired2 -= new EventHandler<VHotkeyInfo.cEatableFiredEventArgs>(_HKFired);
+                v.Fired2 -= new EventHandler<VHotkeyInfo.cEatableFiredEventArgs>(_HKFiredGlobal);
+            }
         }
 
         public void FireHotkey(string hotkey)

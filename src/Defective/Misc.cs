@@ -34,8 +34,9 @@ namespace Defective
         public static Bitmap LoadResBMP(string r)
         {
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(r))
+            using (Bitmap bitmap = new Bitmap(stream))
             {
-                return new Bitmap(stream);
+                return new Bitmap(bitmap);
             }
         }
 

@@ -148,7 +148,7 @@ namespace Defective
         {
             if (_Instance != null && char_id == CoreManager.Current.CharacterFilter.Id)
             {
-                _Instance.Actions[page][hotkey] = CreateType(type, properties, extra);
+                (page == 0 ? _Instance.GlobalActions : _Instance.Actions[page])[hotkey] = CreateType(type, properties, extra);
             }
         }
 
@@ -172,7 +172,10 @@ namespace Defective
             }
             else if (typeof(SpellList).ToString().Equals(type))
             {
-                return new SpellList(extra, Misc.GetPropertyMap(properties));
+                SpellList list = new SpellList(extra, Misc.GetPropertyMap(properties));
+                foreach (string spell in extra.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                    list.Spells.Add(Convert.ToInt32(spell));
+                return list;
             }
             else if (typeof(ScriptIcon).ToString().Equals(type))
             {
@@ -405,9 +408,9 @@ namespace Defective
 
         public static void Hotkey(VHotkeyInfo key, VHotkeyInfo.cEatableFiredEventArgs e)
         {
-            if (_Instance != null && _Instance.Actions[PageManager.CurrentPage].ContainsKey(key.HotkeyName))
+            if (_Instance != null && GetIcon(key.HotkeyName) != null)
             {
-                _Instance.Actions[PageManager.CurrentPage][key.HotkeyName].Use();
+                GetIcon(key.HotkeyName).Use();
             }
         }
 

@@ -17,7 +17,7 @@ namespace Defective.Tests
         [Fact]
         public void Job01_PluginStartAndStop()
         {
-            using (Game g = new Game(Game.Login))
+            using (Game g = new Game("item 100 Apple Food", Game.Login, "drop item 100 1"))
             {
                 DefectiveCore plugin = g.Host.Plugin;
                 Assert.NotNull(DefectiveCore.Instance);
@@ -33,6 +33,13 @@ namespace Defective.Tests
                 Assert.Empty(HudView.Views);
                 CoreManager.Current.CharacterFilter.LogIn(5000, "Tester", "Harvestgain");
                 Assert.Empty(HudView.Views);
+
+                // Started again in the same game: the hotkeys already in VHS answer the new plugin alone.
+                g.Host.Start();
+                g.Do(Game.Login);
+                g.Take();
+                g.Do("key 1");
+                Assert.Equal(new[] { "game: UseItem 100 Apple" }, g.Lines());
             }
         }
 
@@ -343,9 +350,17 @@ namespace Defective.Tests
                 Assert.Contains("3 at 128,0: ScriptIcon hello label \"3\" images [bitmap 32x32, portal 0x1234]", g.Lines());
                 Assert.Same(icon, used.Single());
 
+                ScriptIcon global = new ScriptIcon("everywhere", 0x1235, a => { used.Add(a); return true; });
+                ActionManager.SetGlobalIcon("5", global);
+                ActionManager.SetIcon("4", new SpellList("buffs", 0x1236, new List<int> { 7, 8 }));
+                g.Do("key 5");
+                Assert.Same(global, used.Last());
+
                 g.Relog();
                 ScriptIcon back = (ScriptIcon)Game.Icon("3");
                 Assert.Equal(new object[] { "hello", 0x1234 }, new object[] { back.Script, back.Icon });
+                Assert.Equal("everywhere", ((ScriptIcon)ActionManager.GetIcon(2, "5")).Script);
+                Assert.Equal(new[] { 7, 8 }, ((SpellList)Game.Icon("4")).Spells);
                 ActionManager.Clear(back);
                 Assert.IsType<EmptyActionIcon>(Game.Icon("3"));
             }

@@ -112,7 +112,7 @@ namespace Defective
             Properties = new Dictionary<string, string>();
             Icon = icon;
             UseAction = null;
-            Spells = new List<int>();
+            Spells = spells;
         }
 
         public SpellList(string name, int icon, List<int> spells, UseActionDelegate accept)
