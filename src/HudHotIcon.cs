@@ -111,17 +111,17 @@ namespace Defective
         {
             if (!ActionManager.GetIcon(Hotkey).GetProperty("readonly").Equals("true"))
             {
-                if (e.Accept == (object)this && e.Drag.InitObject != (object)this)
+                if (e.Accept == this && e.Drag.InitObject != this)
                 {
                     SetIcon(e.Drag.DragObject);
                 }
             }
-            if (e.Drag.InitObject == (object)this && e.Accept != (object)this)
+            if (e.Drag.InitObject == this && e.Accept != this)
             {
                 Clear();
                 return;
             }
-            else if (e.Drag.InitObject == (object)this && e.Accept == (object)this)
+            else if (e.Drag.InitObject == this && e.Accept == this)
             {
                 _down = false;
             }

@@ -329,8 +329,8 @@ namespace Defective {
         public TooltipSystem.cTooltipInfo RenderTooltip(VirindiViewService.Controls.HudControl MouseOver) {
             WorldObject wo = CoreManager.Current.WorldFilter[Id];
             if(wo != null) {
-                if(wo.Values((LongValueKey)LongValueKey.Value, -1) != -1)
-                    return t.AssociateTooltip(MouseOver, string.Format("{0} (Value: {1})", wo.Name, wo.Values((LongValueKey)LongValueKey.Value)));
+                if(wo.Values(LongValueKey.Value, -1) != -1)
+                    return t.AssociateTooltip(MouseOver, string.Format("{0} (Value: {1})", wo.Name, wo.Values(LongValueKey.Value)));
                 else
                     return t.AssociateTooltip(MouseOver, wo.Name);
             }
