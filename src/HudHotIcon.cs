@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using Decal.Interop.Core;
 using DragHooker;
 using VirindiViewService.Controls;
@@ -53,20 +52,7 @@ namespace Defective
                 base.Dispose();
             }
         }
-        private EventHandler _click;
-        public event EventHandler Click
-        {
-            [MethodImpl(MethodImplOptions.Synchronized)]
-            add
-            {
-                this._click = (EventHandler)Delegate.Combine(this._click, value);
-            }
-            [MethodImpl(MethodImplOptions.Synchronized)]
-            remove
-            {
-                this._click = (EventHandler)Delegate.Remove(this._click, value);
-            }
-        }
+        public event EventHandler Click;
 
         private ACImage imgSlot;
         private ACImage imgSlotHL;
@@ -290,7 +276,7 @@ namespace Defective
         }
         private void FireClick()
         {
-            if (_click != null) _click(this, new EventArgs());
+            if (Click != null) Click(this, new EventArgs());
         }
 
         public void Redraw()
