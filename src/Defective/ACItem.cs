@@ -276,8 +276,8 @@ namespace Defective {
             Released = false;
         }
 
-        private ACImage HighlightedIcon(int portal, int key) {
-            return new ACImage(portal, (ACImage.eACIconHighlight)key, 0);
+        private ACImage HighlightedIcon(int portal, int highlight) {
+            return new ACImage(portal, (ACImage.eACIconHighlight)highlight, 0);
         }
 
 

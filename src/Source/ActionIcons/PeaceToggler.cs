@@ -222,23 +222,23 @@ namespace Defective
                 WorldObjectCollection invent = CoreManager.Current.WorldFilter.GetInventory();
                 while (invent.MoveNext())
                 {
-                    int skill = invent.Current.Values(LongValueKey.EquippedSlots, 0);
-                    if ((skill & 1048576) == 1048576)
+                    int slots = invent.Current.Values(LongValueKey.EquippedSlots, 0);
+                    if ((slots & 1048576) == 1048576)
                     {
                         DefectiveCore.PluginHost.Actions.SetCombatMode(CombatState.Melee);
                         return;
                     }
-                    else if ((skill & 4194304) == 4194304)
+                    else if ((slots & 4194304) == 4194304)
                     {
                         DefectiveCore.PluginHost.Actions.SetCombatMode(CombatState.Missile);
                         return;
                     }
-                    else if ((skill & 16777216) == 16777216)
+                    else if ((slots & 16777216) == 16777216)
                     {
                         DefectiveCore.PluginHost.Actions.SetCombatMode(CombatState.Magic);
                         return;
                     }
-                    else if ((skill & 33554432) == 33554432)
+                    else if ((slots & 33554432) == 33554432)
                     {
                         DefectiveCore.PluginHost.Actions.SetCombatMode(CombatState.Melee);
                         return;
