@@ -131,8 +131,7 @@ namespace Defective
         #region Misc config stuff
         public static void SaveCharOptions()
         {
-            string options = string.Empty;
-            options = PageManager.GetCharOptions();
+            string options = PageManager.GetCharOptions();
 
             using (SQLiteTransaction trans = Instance.SQL.BeginTransaction())
             {
@@ -223,14 +222,14 @@ namespace Defective
             using (SQLiteCommand cmd = new SQLiteCommand())
             {
                 cmd.Connection = Instance.SQL;
-                cmd.CommandText = String.Format("drop table if exists Characters;", CoreManager.Current.CharacterFilter.Id.ToString());
+                cmd.CommandText = "drop table if exists Characters;";
                 cmd.CommandType = System.Data.CommandType.Text;
                 cmd.ExecuteNonQuery();
             }
             using (SQLiteCommand cmd = new SQLiteCommand())
             {
                 cmd.Connection = Instance.SQL;
-                cmd.CommandText = String.Format("drop table if exists Hotkeys;", CoreManager.Current.CharacterFilter.Id.ToString());
+                cmd.CommandText = "drop table if exists Hotkeys;";
                 cmd.CommandType = System.Data.CommandType.Text;
                 cmd.ExecuteNonQuery();
             }
