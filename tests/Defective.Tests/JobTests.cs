@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Defective.Tests
 {
-    // One test for each job of JOBS.md, driven through the host's commands.
+    // One test for each job of the plugin, driven through the host's commands.
     public class JobTests
     {
         [Fact]
