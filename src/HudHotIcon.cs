@@ -104,7 +104,8 @@ namespace Defective
             }
             if (e.Drag.InitObject == this && e.Accept != this)
             {
-                Clear();
+                if (e.Accept == null || !ActionManager.GetIcon(((HudHotIcon)e.Accept).Hotkey).GetProperty("readonly").Equals("true"))
+                    Clear();
                 return;
             }
             else if (e.Drag.InitObject == this && e.Accept == this)

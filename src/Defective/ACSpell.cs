@@ -21,7 +21,7 @@ namespace Defective {
 
         #region IAction stuff
         public void SetProperty(string key, string value) {
-            Properties.Add(key, value);
+            Properties[key] = value;
         }
 
         public string GetProperty(string key) {

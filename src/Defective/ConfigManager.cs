@@ -35,6 +35,8 @@ namespace Defective
         {
             Instance = null;
             _Timer.Stop();
+            if (SQL != null)
+                SQL.Close();
             CoreManager.Current.CharacterFilter.Login -= new EventHandler<LoginEventArgs>(_CF_Login);            
         }
 
@@ -385,6 +387,9 @@ namespace Defective
         #region Bulk Load functions
         public static void Load()
         {
+            if (Instance.SQL != null)
+                Instance.SQL.Close();
+            Instance._Timer.Start();
             Instance.SQL = new SQLiteConnection("Data Source=" + GetFile());
             Instance.SQL.Open();
             int char_id = 0;
@@ -458,7 +463,12 @@ namespace Defective
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                // What wasn't loaded must not be saved over: the periodic save waits for the next login.
+                Instance._Timer.Stop();
+                DefectiveCore.PluginHost.Actions.AddChatText("Defective could not load this character's slots and options: " + ex.Message, 12);
+            }
         }
         #endregion
     }

@@ -43,7 +43,10 @@ namespace Defective
 
                 MyTimer.Init(Host);
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                Host.Actions.AddChatText("Defective could not start: " + ex.Message, 12);
+            }
         }
 
 

@@ -48,6 +48,12 @@ namespace Defective
         public void Shutdown()
         {
             _Instance = null;
+            CoreManager.Current.WorldFilter.ReleaseObject -= new EventHandler<ReleaseObjectEventArgs>(WF_ReleaseObject);
+            foreach (IActionIcon icon in GlobalActions.Values)
+                if (icon is IDisposable) ((IDisposable)icon).Dispose();
+            foreach (Dictionary<string, IActionIcon> page in Actions.Values)
+                foreach (IActionIcon icon in page.Values)
+                    if (icon is IDisposable) ((IDisposable)icon).Dispose();
         }
 
         private void WF_ReleaseObject(object sender, ReleaseObjectEventArgs e)
@@ -148,7 +154,10 @@ namespace Defective
         {
             if (_Instance != null && char_id == CoreManager.Current.CharacterFilter.Id)
             {
-                (page == 0 ? _Instance.GlobalActions : _Instance.Actions[page])[hotkey] = CreateType(type, properties, extra);
+                Dictionary<string, IActionIcon> actions = page == 0 ? _Instance.GlobalActions : _Instance.Actions[page];
+                if (actions.ContainsKey(hotkey) && actions[hotkey] is IDisposable)
+                    ((IDisposable)actions[hotkey]).Dispose();
+                actions[hotkey] = CreateType(type, properties, extra);
             }
         }
 

@@ -1,9 +1,14 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Decal.Adapter;
 using Decal.Adapter.Wrappers;
 using DecalHost;
+using MyClasses;
 using VirindiHotkeySystem;
 using VirindiViewService;
 using VirindiViewService.Controls;
@@ -31,6 +36,10 @@ namespace Defective.Tests
                 Assert.Null(HotkeyManager.Instance);
                 Assert.False(plugin.Hooked);
                 Assert.Empty(HudView.Views);
+                // The world's release event is let go, and the toggles' timers no longer tick.
+                Assert.Null(typeof(WorldFilter).GetField("ReleaseObject", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(CoreManager.Current.WorldFilter));
+                Thread.Sleep(60);
+                CoreManager.Current.Frame();
                 CoreManager.Current.CharacterFilter.LogIn(5000, "Tester", "Harvestgain");
                 Assert.Empty(HudView.Views);
 
@@ -56,6 +65,14 @@ namespace Defective.Tests
                 Assert.Equal(100, ((ACItem)Game.Icon("1")).Id);
                 Assert.Equal(448, Host.Bar().Height);
                 Assert.NotNull(Game.Box("Enable Hotkeys"));
+
+                // Another server's character with the same id can't be loaded: it says so, and its save doesn't wipe the slots.
+                g.Do("logout");
+                g.Start();
+                g.Take();
+                g.Host.Run(new StringReader("login 5000 Other Leafcull\nwait 1100"));
+                Assert.Contains(g.Lines(), l => l.StartsWith("game: chat: Defective could not load this character's slots and options: "));
+                Assert.Equal(new[] { "1 1 Defective.ACItem 100" }, g.Saved());
             }
         }
 
@@ -127,6 +144,7 @@ namespace Defective.Tests
                 g.Do("move ` 3", "drop item 100 4", "move 4 `");
                 Assert.IsType<PeaceToggler>(Game.Icon("`"));
                 Assert.IsType<EmptyActionIcon>(Game.Icon("3"));
+                Assert.IsType<ACItem>(Game.Icon("4"));
             }
         }
 
@@ -153,6 +171,12 @@ namespace Defective.Tests
 
                 g.Do("combat Melee", "wait 200");
                 Assert.Equal(CombatState.Melee, ((PeaceToggler)Game.Icon("`"))._cs);
+
+                // Each rebuild of the bar makes new toggles; the old ones stop following the mode.
+                IList timers = (IList)typeof(MyTimer).GetField("_timers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                int running = timers.Count;
+                g.Do("button Rotate Bars", "button Rotate Bars");
+                Assert.Equal(running, timers.Count);
             }
         }
 
@@ -363,6 +387,14 @@ namespace Defective.Tests
                 Assert.Equal(new[] { 7, 8 }, ((SpellList)Game.Icon("4")).Spells);
                 ActionManager.Clear(back);
                 Assert.IsType<EmptyActionIcon>(Game.Icon("3"));
+
+                // A caller may set a property again, the toggle's readonly too.
+                foreach (IActionIcon i in new IActionIcon[] { new ACItem(100), new ACSpell(7), Game.Icon("`") })
+                {
+                    i.SetProperty("readonly", "true");
+                    i.SetProperty("readonly", "false");
+                    Assert.Equal("false", i.GetProperty("readonly"));
+                }
             }
         }
     }

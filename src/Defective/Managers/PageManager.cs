@@ -347,7 +347,9 @@ namespace Defective {
 				
 				BuildIcons();
 				
-			} catch (Exception) { }
+			} catch (Exception ex) {
+				DefectiveCore.PluginHost.Actions.AddChatText("Defective could not build its bar: " + ex.Message, 12);
+			}
 		}
 		
 		private void BuildConfigView() {
@@ -401,7 +403,8 @@ namespace Defective {
 				_cbSBVis.Change += new EventHandler(_cbSBVis_Change);
 				
 				_Config.LoadUserSettings();
-			} catch(Exception) {
+			} catch(Exception ex) {
+				DefectiveCore.PluginHost.Actions.AddChatText("Defective could not build its config window: " + ex.Message, 12);
 			}
 		}
 		

@@ -19,7 +19,7 @@ using System.Xml.Serialization;
 
 namespace Defective
 {
-    public class PeaceToggler : IActionIcon
+    public class PeaceToggler : IActionIcon, IDisposable
     {
         public int _Action;
         public int ActionId { get { return _Action; } set { _Action = value; } }
@@ -32,11 +32,12 @@ namespace Defective
         private static ACImage _melee;
         private static ACImage _missile;
         private static ACImage _magic;
+        private MyClasses.MyTimer _timer;
 
 
         public void SetProperty(string key, string value)
         {
-            Properties.Add(key, value);
+            Properties[key] = value;
         }
 
         public string GetProperty(string key)
@@ -118,10 +119,10 @@ namespace Defective
             Properties = new Dictionary<string, string>();
             _cs = DefectiveCore.PluginHost.Actions.CombatMode;
 
-            MyClasses.MyTimer t = new MyClasses.MyTimer();
-            t.Interval = 50;
-            t.Enabled = true;
-            t.Tick += new EventHandler(_Tick);
+            _timer = new MyClasses.MyTimer();
+            _timer.Interval = 50;
+            _timer.Enabled = true;
+            _timer.Tick += new EventHandler(_Tick);
         }
 
         public PeaceToggler(int id, Dictionary<string, string> properties)
@@ -175,10 +176,16 @@ namespace Defective
             Properties = properties;
             _cs = DefectiveCore.PluginHost.Actions.CombatMode;
 
-            MyClasses.MyTimer t = new MyClasses.MyTimer();
-            t.Interval = 50;
-            t.Enabled = true;
-            t.Tick += new EventHandler(_Tick);
+            _timer = new MyClasses.MyTimer();
+            _timer.Interval = 50;
+            _timer.Enabled = true;
+            _timer.Tick += new EventHandler(_Tick);
+        }
+
+        // Stops the timer that follows the game's combat mode, once the toggler leaves the bar.
+        public void Dispose()
+        {
+            _timer.Dispose();
         }
 
         private void _Tick(object sender, EventArgs e)
